@@ -47,8 +47,8 @@ namespace SqlDatabaseBackup
             {
                 string path = configuration.Backup.Path;
 
-                if (path[path.Length-1] != '\\')
-                    path += '\\';
+                if (path[path.Length-1] != Path.DirectorySeparatorChar)
+                    path += Path.DirectorySeparatorChar;
 
                 for(int i = 0; i < configuration.Databases.Count; i++)
                 {
@@ -131,8 +131,8 @@ namespace SqlDatabaseBackup
                 {
                     string path = configuration.Backup.Path;
 
-                    if (path[path.Length-1] != '\\')
-                        path += '\\';
+                    if (path[path.Length-1] != Path.DirectorySeparatorChar)
+                        path += Path.DirectorySeparatorChar;
 
                     string archivePath = path + string.Format(configuration.Archive.Filename, DateTime.Now.ToString("yyyyMMdd_hhmmss"));
 
