@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -69,11 +70,12 @@ namespace SqlDatabaseBackup.Tests
             }
         }
 
-        private void AssertBackupOfEachDatabase(string[] names, Func<string, string> contents)
+        private void AssertBackupOfEachDatabase(Dictionary<string, string> contentsByFile)
         {
-            Assert.Equal(new[] { "Inventory", "Sales" }, names.Select(name => Path.GetFileName(name).Split('_')[0]).OrderBy(name => name));
-            Assert.All(names, name => Assert.EndsWith(".bak", name));
-            Assert.All(names, name => Assert.Equal(Path.GetFileName(name).Split('_')[0].ToLower() + " data", contents(name)));
+            Dictionary<string, string> contentsByDatabase = contentsByFile.ToDictionary(backup => Path.GetFileName(backup.Key).Split('_')[0], backup => backup.Value);
+            Assert.Equal(new[] { "Inventory", "Sales" }, contentsByDatabase.Keys.OrderBy(name => name));
+            Assert.All(contentsByFile.Keys, name => Assert.EndsWith(".bak", name));
+            Assert.All(contentsByDatabase, backup => Assert.Equal(backup.Key.ToLower() + " data", backup.Value));
         }
 
         [Fact]
@@ -87,11 +89,7 @@ namespace SqlDatabaseBackup.Tests
             string archive = Assert.Single(Directory.GetFiles(BackupFolder));
             Assert.Matches(@"Backup_\d{8}_\d{6}\.zip$", archive);
             using (ZipFile zipFile = new ZipFile(archive))
-            {
-                ZipEntry[] entries = zipFile.Cast<ZipEntry>().ToArray();
-                AssertBackupOfEachDatabase(entries.Select(entry => entry.Name).ToArray(),
-                    name => new StreamReader(zipFile.GetInputStream(entries.First(entry => entry.Name == name))).ReadToEnd());
-            }
+                AssertBackupOfEachDatabase(zipFile.Cast<ZipEntry>().ToDictionary(entry => entry.Name, entry => new StreamReader(zipFile.GetInputStream(entry)).ReadToEnd()));
 
             string[] log = Directory.GetFiles(Path.Combine(EventLogFolder, "BackupLog")).Select(File.ReadAllText).ToArray();
             Assert.All(log, entry => Assert.Contains("Source: BackupSource", entry));
@@ -105,7 +103,7 @@ namespace SqlDatabaseBackup.Tests
         {
             Run(ServerFolder, "false");
 
-            AssertBackupOfEachDatabase(Directory.GetFiles(BackupFolder), File.ReadAllText);
+            AssertBackupOfEachDatabase(Directory.GetFiles(BackupFolder).ToDictionary(file => file, File.ReadAllText));
         }
 
         [Fact]
