@@ -56,7 +56,7 @@ namespace SqlDatabaseBackup
 
                     if (server.Databases[databaseName] != null)
                     {
-                        string backupPath = string.Format("{0}{1}_{2}.bak", path, databaseName, DateTime.Now.ToString("yyyyMMdd hhmmss"));
+                        string backupPath = string.Format("{0}{1}_{2}.bak", path, databaseName, DateTime.Now.ToString("yyyyMMdd HHmmss"));
 
                         BackupDatabase(server, databaseName, backupPath);
 
@@ -112,6 +112,7 @@ namespace SqlDatabaseBackup
             catch (Exception ex)
             {
                 LogMessage("Error backing up database, " + ex.Message, EventLogEntryType.Error);
+                throw;
             }
         }
 
@@ -134,7 +135,7 @@ namespace SqlDatabaseBackup
                     if (path[path.Length-1] != Path.DirectorySeparatorChar)
                         path += Path.DirectorySeparatorChar;
 
-                    string archivePath = path + string.Format(configuration.Archive.Filename, DateTime.Now.ToString("yyyyMMdd_hhmmss"));
+                    string archivePath = path + string.Format(configuration.Archive.Filename, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
                     ArchiveManager.ArchiveFiles(archivePath, OutputFiles);
 

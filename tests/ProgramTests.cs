@@ -75,7 +75,13 @@ namespace SqlDatabaseBackup.Tests
             Dictionary<string, string> contentsByDatabase = contentsByFile.ToDictionary(backup => Path.GetFileName(backup.Key).Split('_')[0], backup => backup.Value);
             Assert.Equal(new[] { "Inventory", "Sales" }, contentsByDatabase.Keys.OrderBy(name => name));
             Assert.All(contentsByFile.Keys, name => Assert.EndsWith(".bak", name));
+            Assert.All(contentsByFile.Keys, name => AssertTakenNow(Path.GetFileNameWithoutExtension(name).Split('_')[1], "yyyyMMdd HHmmss"));
             Assert.All(contentsByDatabase, backup => Assert.Equal(backup.Key.ToLower() + " data", backup.Value));
+        }
+
+        private void AssertTakenNow(string timestamp, string format)
+        {
+            Assert.InRange(DateTime.ParseExact(timestamp, format, null), DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
@@ -88,6 +94,7 @@ namespace SqlDatabaseBackup.Tests
             Assert.Empty(Directory.GetFiles(BackupFolder, "*.bak"));
             string archive = Assert.Single(Directory.GetFiles(BackupFolder));
             Assert.Matches(@"Backup_\d{8}_\d{6}\.zip$", archive);
+            AssertTakenNow(Path.GetFileNameWithoutExtension(archive).Substring("Backup_".Length), "yyyyMMdd_HHmmss");
             using (ZipFile zipFile = new ZipFile(archive))
                 AssertBackupOfEachDatabase(zipFile.Cast<ZipEntry>().ToDictionary(entry => entry.Name, entry => new StreamReader(zipFile.GetInputStream(entry)).ReadToEnd()));
 
@@ -104,6 +111,18 @@ namespace SqlDatabaseBackup.Tests
             Run(ServerFolder, "false");
 
             AssertBackupOfEachDatabase(Directory.GetFiles(BackupFolder).ToDictionary(file => file, File.ReadAllText));
+        }
+
+        [Fact]
+        public void LogsTheErrorAndStopsWhenABackupFails()
+        {
+            Directory.Delete(BackupFolder);
+
+            string output = Run(ServerFolder, "true");
+
+            Assert.Contains("Error backing up database, ", output);
+            Assert.DoesNotContain("Backup process completed successfully", output);
+            Assert.DoesNotContain("Starting the archive process", output);
         }
 
         [Fact]
